@@ -11,6 +11,17 @@ using UnityEngine;
 
 namespace LinkedStorage
 {
+    public interface IAlchemyStock
+    {
+        object Identity { get; }
+        string Id { get; }
+        int Count { get; }
+        bool Present { get; }
+        void Debit(int count);
+        void Refund(int count);
+        void Notify(int count);
+    }
+
     public sealed class AlchemyCost
     {
         public string Id;
@@ -116,7 +127,7 @@ namespace LinkedStorage
         internal static MultiInventory DisplaySources(PlayerController player, UIAlchemyWindow window)
         { return Selected(window) ? Ingredients() : player.WorkerMultiInventory; }
         internal static void Refresh(UIAlchemyWindow window)
-        { AccessTools.Method(typeof(UIAlchemyWindow), "RedrawAlchemyTabLite").Invoke(window, new object[] { false }); }
+        { AccessTools.Method(typeof(UIAlchemyWindow), "RedrawAlchemyTabLite").Invoke(window, new object[] { GameBalance.GetAlchemyMixDef(Traverse.Create(window).Field("mixCraftId").GetValue<string>()) }); }
         internal static bool Start(UIAlchemyWindow window)
         {
             if (!Selected(window)) return true;

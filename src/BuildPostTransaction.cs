@@ -20,11 +20,11 @@ namespace LinkedStorage
             if (Plugin.Instance == null || !Plugin.Instance.SharedCrafting.Value || wgo == null || wgo.Data == null || MerchantPosts.Contains(wgo.Id)) return false;
             switch (wgo.Data.Definition.interactionType)
             {
-                case WGODef.InteractionType.TownBuildingConstructing:
-                case WGODef.InteractionType.InputOutputInteractable:
+                case WGODef.InteractionType.Builder:
+                case WGODef.InteractionType.FightBuilder:
                     return true;
                 default:
-                    return wgo.Data.Definition.interactionType == WGODef.InteractionType.TownPost;
+                    return wgo.Data.Definition.interactionType == WGODef.InteractionType.TownBuildingPlace;
             }
         }
     }
@@ -52,7 +52,7 @@ namespace LinkedStorage
         internal bool Allowed(BuildData data)
         {
             if (!Live) return false;
-            if (data.BuildingMode == BuildingDef.BuildingMode.Repair) return true;
+            if (data.BuildingMode == BuildingDef.BuildingMode.Remove) return true;
             foreach (BuildData candidate in BuildingDef.GetBuildingsInBuilder(Post))
                 if (candidate.Definition == data.Definition) return !data.Definition.HasLimits || data.Definition.limitMax > data.Definition.currentLimitExpression.EvaluateInt();
             return false;

@@ -377,7 +377,7 @@ namespace LinkedStorage
         }
     }
 
-    [HarmonyPatch(typeof(BuildManager), nameof(BuildManager.OpenBuildingWindow))]
+    [HarmonyPatch(typeof(BuildManager), "OpenBuildingWindow")]
     internal static class BuildingInventoryPatch
     {
         private static void Prefix(Wgo builder, ref List<Inventory> additionalInventories)

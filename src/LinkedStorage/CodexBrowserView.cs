@@ -149,7 +149,7 @@ namespace LinkedStorage
             label.raycastTarget = false;
             label.textWrappingMode = TextWrappingModes.NoWrap;
             label.overflowMode = TextOverflowModes.Ellipsis;
-            label.alignment = centered ? TextAlignmentOptions.Center : TextAlignmentOptions.Left;
+            label.alignment = centered ? TextAlignmentOptions.Center : TextAlignmentOptions.MidlineLeft;
             return label;
         }
 

@@ -133,7 +133,7 @@ namespace LinkedStorage
         {
             if (chest.id == "garden_bags_storage_1" || chest.id == "garden_bags_storage_2" || chest.id == "garden_bags_storage_3") return LazyUI.GetWindow<UIConveyorVegetablesChestWindow>();
             if (chest.id == "conveyor_wine_beer_pallet") return LazyUI.GetWindow<UIConveyorWineChestWindow>();
-            if (chest.Definition.conveyorType == ConveyorElementType.Cart || chest.Definition.conveyorType == ConveyorElementType.Vehicle) return LazyUI.GetWindow<UIConveyorChestWindow>();
+            if (chest.Definition.conveyorType == ConveyorElementType.Chest || chest.Definition.conveyorType == ConveyorElementType.ChestOut) return LazyUI.GetWindow<UIConveyorChestWindow>();
             return LazyUI.GetWindow<UIChestWindow>();
         }
 

@@ -103,7 +103,7 @@ namespace LinkedStorage
             onBuildPressed = (data, needs) =>
             {
                 if (session.Busy || !session.Allowed(data) || session.Plan(needs, true) == null || !originalCheck(data, null)) return;
-                if (data.BuildingMode != BuildingDef.BuildingMode.Alchemy) { originalPress(data, needs); return; }
+                if (data.BuildingMode != BuildingDef.BuildingMode.Script) { originalPress(data, needs); return; }
                 session.Busy = true;
                 ExactAlchemyPayment payment = null; bool committed = false;
                 var previous = BuildingStorage.Effects;

@@ -80,7 +80,7 @@ namespace LinkedStorage
             var refs = Traverse.Create(closure);
             var body = refs.Field("fade").GetValue<UIFade>();
             float time = refs.Field("fadeTime").GetValue<float>();
-            body.FadeOut(time, () => MainGame.PlayerController.SetControlTakenType(TakenControlType.BusyUI, true), FadeFlag.None);
+            body.FadeOut(time, () => MainGame.PlayerController.SetControlTakenType(TakenControlType.ByFlow, true), FadeFlag.None);
             return false;
         }
 
@@ -100,7 +100,7 @@ namespace LinkedStorage
             if (error != null)
             {
                 var fade = LazyUI.Get<UIFade>();
-                fade.FadeOut(0.6f, () => MainGame.PlayerController.SetControlTakenType(TakenControlType.BusyUI, true), FadeFlag.None);
+                fade.FadeOut(0.6f, () => MainGame.PlayerController.SetControlTakenType(TakenControlType.ByFlow, true), FadeFlag.None);
             }
         }
     }

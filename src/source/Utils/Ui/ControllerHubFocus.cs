@@ -3,6 +3,8 @@ using System.Collections.Generic;
 
 namespace LinkedStorage
 {
+    internal enum SidebarDirection { Up, Down, Left, Right }
+
     internal sealed class ControllerFocusMemory
     {
         internal string Key, Parent, BeforeHide; internal bool Sidebar;
