@@ -120,7 +120,10 @@ namespace Host
                         Input.Click(new Vector2((corners[0].x + corners[2].x) / 2f, (corners[0].y + corners[2].y) / 2f));
                         return;
                     }
-            GUI.Control gui = GUI.Controls.FirstOrDefault(c => c.Enabled && c.Kind != "label" && c.Kind != "box" && (c.Caption == caption || c.Caption == "[ ] " + caption || c.Caption == "[x] " + caption));
+            List<GUI.Control> drawn = GUI.Controls;
+            GUI.Control gui = drawn.FirstOrDefault(c => c.Enabled && c.Kind != "label" && c.Kind != "box" && (c.Caption == caption || c.Caption == "[ ] " + caption || c.Caption == "[x] " + caption));
+            int label = drawn.FindIndex(c => c.Kind == "label" && c.Caption == caption);
+            if (gui == null && label >= 0 && label + 1 < drawn.Count && drawn[label + 1].Kind == "textfield") gui = drawn[label + 1];
             if (gui == null) throw new ArgumentException("nothing to click: " + caption);
             Input.Click(new Vector2(gui.ScreenRect.center.x, UnityEngine.Screen.height - gui.ScreenRect.center.y));
         }
@@ -140,7 +143,8 @@ namespace Host
             var sb = new System.Text.StringBuilder();
             foreach (MonoBehaviour window in LazyUI.Shown)
             {
-                sb.AppendLine("window " + window.GetType().Name + (window == LazyUI.Shown.Last() ? " (top)" : ""));
+                sb.AppendLine("window " + window.GetType().Name + (window == LazyUI.Shown.Last() ? " (top)" : "")
+                    + (window is IItemSelection choosing && choosing.IsItemSelectionModActive ? " choosing an item" : ""));
                 if (window is UIBaseChestWindow)
                     foreach (Transform panel in window.transform.Find("Container"))
                     {
@@ -182,7 +186,11 @@ namespace Host
             if (!t.gameObject.activeInHierarchy) return;
             Selectable control = t.GetComponent<Selectable>();
             if (control is TMP_InputField field) { into.Add("{" + (field.text.Length > 0 ? field.text : ((TMP_Text)field.placeholder).text) + "}"); return; }
-            if (control != null) { into.Add("[" + string.Join(" ", Captions(control).Skip(1)) + "]" + (control.IsInteractable() ? "" : "(off)")); return; }
+            if (control != null && control.GetComponentsInChildren<Selectable>().Length == 1)
+            {
+                if (control.GetComponent<UIItemCell>() == null) into.Add("[" + string.Join(" ", Captions(control).Skip(1)) + "]" + (control.IsInteractable() ? "" : "(off)"));
+                return;
+            }
             TMP_Text text = t.GetComponent<TMP_Text>();
             if (text != null && text.text.Length > 0) into.Add(text.text);
             foreach (Transform child in t) Describe(child, into);

@@ -101,6 +101,8 @@ public class UIBaseChestWindow : LazyWindow<UIBaseChestWindowData>, ILazyGUIElem
         RectTransform container = GameUI.Rect(transform, "Container", 0f, 0f, 900f, 560f);
         leftMultiInventoryWidget = Panel(container, "Keeper", -225f, out headerLeft);
         rightMultiInventoryWidget = Panel(container, "Storage", 225f, out headerRight);
+        if (this is IItemSelection selection)
+            GameUI.Button(rightMultiInventoryWidget.transform.parent, "Choose item", 0f, -260f, 160f, 20f, () => selection.IsItemSelectionModActive = true);
         lazyButtonTips = GameUI.Rect(transform, "ButtonTips", 0f, -320f, 600f, 30f).gameObject.AddComponent<LazyButtonTipsStr>();
         inputController = new LazyWindowInputController(GetComponent<GamepadNavigationController>(), OnPressedBack,
             new Dictionary<GameKey, Action> { { GameKey.MoveAllItemsFromPlayer, MoveAllItemsFromPlayer } });
@@ -161,7 +163,10 @@ public class UIBaseChestWindow : LazyWindow<UIBaseChestWindowData>, ILazyGUIElem
 
 public class UIChestWindow : UIBaseChestWindow, ILazyGUIElement { }
 
-public class UIConveyorChestWindow : UIBaseChestWindow, ILazyGUIElement
+/// <summary>A conveyor window's item-selection mode: "Choose item" turns it on, Back turns it off.</summary>
+public interface IItemSelection { bool IsItemSelectionModActive { get; set; } }
+
+public class UIConveyorChestWindow : UIBaseChestWindow, ILazyGUIElement, IItemSelection
 {
     public bool IsItemSelectionModActive { get; set; }
     protected override bool OnPressedBack()
@@ -171,7 +176,7 @@ public class UIConveyorChestWindow : UIBaseChestWindow, ILazyGUIElement
     }
 }
 
-public class UIConveyorVegetablesChestWindow : UIBaseChestWindow, ILazyGUIElement
+public class UIConveyorVegetablesChestWindow : UIBaseChestWindow, ILazyGUIElement, IItemSelection
 {
     public bool IsItemSelectionModActive { get; set; }
     protected override bool OnPressedBack()
@@ -181,7 +186,7 @@ public class UIConveyorVegetablesChestWindow : UIBaseChestWindow, ILazyGUIElemen
     }
 }
 
-public class UIConveyorWineChestWindow : UIBaseChestWindow, ILazyGUIElement
+public class UIConveyorWineChestWindow : UIBaseChestWindow, ILazyGUIElement, IItemSelection
 {
     public bool IsItemSelectionModActive { get; set; }
     protected override bool OnPressedBack()

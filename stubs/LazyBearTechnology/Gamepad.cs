@@ -110,8 +110,8 @@ public class LazyButtonTipsStr : MonoBehaviour
     }
 }
 
-/// <summary>A window's gamepad input: directions move the focus, Select selects, Back asks the window to go
-/// back, and each of the window's key actions runs on its key.</summary>
+/// <summary>A window's input: Back asks the window to go back and each of the window's key actions runs on its
+/// key; with the gamepad, directions move the focus and Select selects.</summary>
 public class LazyWindowInputController
 {
     private readonly GamepadNavigationController gamepadNavigationController;
@@ -127,12 +127,13 @@ public class LazyWindowInputController
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void Update()
     {
-        if (!isActive || !LazyInput.IsGamepadActive) return;
-        GamepadNavigationController nav = gamepadNavigationController;
-        nav.ReinitItems();
+        if (!isActive) return;
         if (LazyInput.GetKeyDown(GameKey.Back)) { back(); return; }
         foreach (KeyValuePair<GameKey, Action> action in actions)
             if (LazyInput.GetKeyDown(action.Key)) { action.Value(); return; }
+        if (!LazyInput.IsGamepadActive) return;
+        GamepadNavigationController nav = gamepadNavigationController;
+        nav.ReinitItems();
         if (LazyInput.GetKeyDown(GameKey.Select)) { if (nav.FocusedItem != null) nav.FocusedItem.Select(); return; }
         if (LazyInput.GetKeyDown(GameKey.Left) || LazyInput.GetKeyDown(GameKey.DpadLeft)) nav.Move(GUIDirection.Left);
         else if (LazyInput.GetKeyDown(GameKey.Right) || LazyInput.GetKeyDown(GameKey.DpadRight)) nav.Move(GUIDirection.Right);

@@ -75,14 +75,22 @@ namespace LazyBearTechnology
             DpadDown = new GameKey(9, "DpadDown"), ItemMove = new GameKey(10, "ItemMove"), MoveAllItemsFromPlayer = new GameKey(11, "MoveAllItemsFromPlayer");
     }
 
-    /// <summary>Game keys pressed by the host are down for the next frame only, unless cleared first.</summary>
+    /// <summary>Game keys pressed by the host are down for the next frame only, unless cleared first; the keyboard's
+    /// Escape is Back.</summary>
     public class LazyInput : MonoBehaviour
     {
         static readonly Dictionary<GameKey, int> pressed = new Dictionary<GameKey, int>();
         public static bool IsGamepadActive { get; set; }
-        public static bool GetKeyDown(GameKey key) { int frame; return pressed.TryGetValue(key, out frame) && frame == Time.frameCount; }
-        public static void ClearKeyDown(GameKey key) { pressed.Remove(key); }
-        public static void WaitForRelease(GameKey key) { pressed.Remove(key); }
+        /// <summary>A pressed key, or on the keyboard Escape for Back.</summary>
+        public static bool GetKeyDown(GameKey key)
+        {
+            int frame;
+            if (pressed.TryGetValue(key, out frame)) return frame == Time.frameCount;
+            return key == GameKey.Back && !cleared.Contains(Time.frameCount) && Input.GetKeyDown(KeyCode.Escape);
+        }
+        static readonly HashSet<int> cleared = new HashSet<int>();
+        public static void ClearKeyDown(GameKey key) { pressed[key] = -1; if (key == GameKey.Back) cleared.Add(Time.frameCount); }
+        public static void WaitForRelease(GameKey key) { ClearKeyDown(key); }
         /// <summary>Host: the key is down during the next frame.</summary>
         public static void Press(GameKey key) { pressed[key] = Time.frameCount + 1; }
     }

@@ -69,8 +69,8 @@ namespace UnityEngine
             Component c = (Component)Activator.CreateInstance(type, true);
             c.gameObject = this;
             components.Add(c);
-            c.name = name;
-            if (c is MonoBehaviour b) b.Start0();
+            if (c is MonoBehaviour b) MonoBehaviour.live.Add(b);
+            c.Awake0();
             return c;
         }
         public T AddComponent<T>() where T : Component { return (T)AddComponent(typeof(T)); }
@@ -94,6 +94,7 @@ namespace UnityEngine
         GameObject owner;
         public GameObject gameObject { get { return owner; } internal set { owner = value; } }
         public Transform transform { get { return owner.transform; } }
+        public new string name { get { return owner.name; } set { owner.name = value; } }
         public T GetComponent<T>() { return owner.GetComponent<T>(); }
         public T GetComponentInParent<T>()
         {
@@ -112,6 +113,15 @@ namespace UnityEngine
             for (int i = 0; i < t.childCount; i++) Collect(t.GetChild(i), includeInactive, found);
         }
         internal virtual void DestroyComponent() { destroyed = true; }
+        internal void Awake0() { Call("Awake"); }
+        internal void Call(string method)
+        {
+            for (Type t = GetType(); t != null && t != typeof(Component); t = t.BaseType)
+            {
+                MethodInfo m = t.GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
+                if (m != null) { m.Invoke(this, null); return; }
+            }
+        }
     }
 
     public class Behaviour : Component
@@ -125,19 +135,10 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         internal static readonly List<MonoBehaviour> live = new List<MonoBehaviour>();
-        internal void Start0() { live.Add(this); Call("Awake"); }
         internal override void DestroyComponent()
         {
             if (destroyed) return;
             Call("OnDestroy"); live.Remove(this); base.DestroyComponent();
-        }
-        internal void Call(string method)
-        {
-            for (Type t = GetType(); t != null && t != typeof(MonoBehaviour); t = t.BaseType)
-            {
-                MethodInfo m = t.GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
-                if (m != null) { m.Invoke(this, null); return; }
-            }
         }
     }
 

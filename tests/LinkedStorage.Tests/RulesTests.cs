@@ -114,7 +114,7 @@ namespace LinkedStorage.Tests
             state.ToggleAll(groups);
             Assert.True(groups.All(g => state.IsCollapsed(g.Name)));
             state.ToggleAll(groups);
-            Assert.False(groups.Any(g => state.IsCollapsed(g.Name)));
+            Assert.DoesNotContain(groups, g => state.IsCollapsed(g.Name));
             state.Toggle("Farm");
             state.UseSession("save 2");
             Assert.DoesNotContain(groups, g => state.IsCollapsed(g.Name));
