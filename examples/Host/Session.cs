@@ -163,10 +163,8 @@ namespace Host
             GameObject selected = EventSystem.current == null ? null : EventSystem.current.currentSelectedGameObject;
             if (selected != null) sb.AppendLine("selected: " + selected.name);
             foreach (MonoBehaviour window in LazyUI.Shown)
-            {
-                GamepadNavigationItem focused = window.GetComponent<GamepadNavigationController>()?.FocusedItem;
-                if (focused != null && LazyInput.IsGamepadActive) sb.AppendLine("pad focus: " + (Captions(focused).FirstOrDefault() ?? focused.name));
-            }
+                foreach (GamepadNavigationItem item in window.GetComponentsInChildren<GamepadNavigationItem>())
+                    if (item.focusFrame != null && item.focusFrame.activeInHierarchy) sb.AppendLine("pad focus: " + (Captions(item).FirstOrDefault() ?? "empty cell"));
             WorldData world = Game.GameSave.worldData;
             for (int i = 0; i < world.zones.Count; i++)
             {

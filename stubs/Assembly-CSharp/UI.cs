@@ -135,13 +135,23 @@ public class UIBaseChestWindow : LazyWindow<UIBaseChestWindowData>, ILazyGUIElem
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void Hide() { base.Hide(); }
 
+    /// <summary>Redraws both panels; a focused cell stays focused at its place.</summary>
     public void Redraw()
     {
+        GamepadNavigationController nav = GetComponent<GamepadNavigationController>();
+        List<UIItemCell> cells = new List<UIItemCell>(leftMultiInventoryWidget.Cells);
+        cells.AddRange(rightMultiInventoryWidget.Cells);
+        int focused = nav.FocusedItem == null ? -1 : cells.FindIndex(c => c.gameObject == nav.FocusedItem.gameObject);
         headerLeft.text = "Keeper";
         string name = LLBase.L(data.Chest.id);
         headerRight.text = name.Length == 0 ? data.Chest.id : name;
         leftMultiInventoryWidget.Draw(new MultiInventoryWidgetData(data.PlayerInventory, cell => Move(cell, data.PlayerInventory, data.Chest.Inventory)));
         rightMultiInventoryWidget.Draw(new MultiInventoryWidgetData(data.Chest.Inventory, cell => Move(cell, data.Chest.Inventory, data.PlayerInventory)));
+        if (focused < 0) return;
+        cells = new List<UIItemCell>(leftMultiInventoryWidget.Cells);
+        cells.AddRange(rightMultiInventoryWidget.Cells);
+        nav.ReinitItems();
+        nav.SetFocusedItem(cells[Math.Min(focused, cells.Count - 1)].GetComponent<GamepadNavigationItem>());
     }
 
     /// <summary>Moves a whole stack to the other side, where there is room.</summary>

@@ -81,15 +81,15 @@ namespace LazyBearTechnology
     {
         static readonly Dictionary<GameKey, int> pressed = new Dictionary<GameKey, int>();
         public static bool IsGamepadActive { get; set; }
-        /// <summary>A pressed key, or on the keyboard Escape for Back.</summary>
+        /// <summary>A pressed key, or on the keyboard Escape for Back, unless cleared in this frame.</summary>
         public static bool GetKeyDown(GameKey key)
         {
             int frame;
-            if (pressed.TryGetValue(key, out frame)) return frame == Time.frameCount;
-            return key == GameKey.Back && !cleared.Contains(Time.frameCount) && Input.GetKeyDown(KeyCode.Escape);
+            if (cleared.TryGetValue(key, out frame) && frame == Time.frameCount) return false;
+            return pressed.TryGetValue(key, out frame) && frame == Time.frameCount || key == GameKey.Back && Input.GetKeyDown(KeyCode.Escape);
         }
-        static readonly HashSet<int> cleared = new HashSet<int>();
-        public static void ClearKeyDown(GameKey key) { pressed[key] = -1; if (key == GameKey.Back) cleared.Add(Time.frameCount); }
+        static readonly Dictionary<GameKey, int> cleared = new Dictionary<GameKey, int>();
+        public static void ClearKeyDown(GameKey key) { cleared[key] = Time.frameCount; }
         public static void WaitForRelease(GameKey key) { ClearKeyDown(key); }
         /// <summary>Host: the key is down during the next frame.</summary>
         public static void Press(GameKey key) { pressed[key] = Time.frameCount + 1; }

@@ -26,7 +26,11 @@ namespace LinkedStorage.Tests
         {
             Console.SetOut(Log);
             Session = Session.Start(world, Log);
+            if (Plugin.Instance != null) Forget(HarmonyLib.Traverse.Create(Plugin.Instance).Field("controllerFocus").GetValue<ControllerFocusMemory>());
         }
+
+        /// <summary>Each test's player starts with no remembered sidebar control, as in a fresh game.</summary>
+        static void Forget(ControllerFocusMemory memory) { memory.Key = memory.Parent = memory.BeforeHide = null; memory.Sidebar = false; }
         public string Do(params string[] lines)
         {
             int from = Log.GetStringBuilder().Length;
