@@ -76,6 +76,14 @@ namespace Host
                 case "remove": Game.GameScene.RemoveWgoData(Object(rest)); Frames(2); break;
                 case "hide": WgoData hidden = Object(rest); hidden.IsHidden = true; hidden.WorldZoneData.NotifyWgoDataChanged(); Frames(2); break;
                 case "give": case "take": Move(verb == "give", rest); Frames(2); break;
+                case "craft": Craft(rest); Frames(2); break;
+                case "press": Press(rest); Frames(40); break;
+                case "place": Place(rest); Frames(2); break;
+                case "mix": Top<UIAlchemyWindow>().SelectMix(rest); Frames(2); break;
+                case "count": Top<UIAlchemyWindow>().CraftCount = int.Parse(rest, CultureInfo.InvariantCulture); Frames(2); break;
+                case "start": Top<UIAlchemyWindow>().StartMix(); Frames(2); break;
+                case "ingredient": Top<UIAlchemyWindow>().PressIngredient(int.Parse(rest, CultureInfo.InvariantCulture) - 1); Frames(2); break;
+                case "pick": Top<UIMultiInventoryWindow>().Pick(rest); Frames(2); break;
                 default: throw new ArgumentException("unknown verb " + verb);
             }
         }
@@ -88,6 +96,44 @@ namespace Host
         }
 
         void Use(WgoData wgo) { Game.GameScene.Find(wgo).Interact(); }
+
+        T Top<T>() where T : MonoBehaviour
+        {
+            T window = LazyUI.Shown.LastOrDefault() as T;
+            if (window == null) throw new InvalidOperationException("no " + typeof(T).Name + " is open on top");
+            return window;
+        }
+
+        /// <summary>"craft UID CRAFT [COUNT]": the player works the workstation and starts the craft there.</summary>
+        void Craft(string rest)
+        {
+            string[] p = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            if (p.Length < 2) throw new ArgumentException("craft UID CRAFT [COUNT]");
+            WgoData station = Object(p[0]);
+            CraftDef def = GameBalance.Me.GetData<CraftDef>(p[1]) ?? throw new ArgumentException("no craft " + p[1]);
+            CraftElement element = new CraftElement(def) { Count = p.Length > 2 ? int.Parse(p[2], CultureInfo.InvariantCulture) : 1 };
+            station.Worker = MainGame.PlayerController;
+            CraftStatus status = station.CraftComponent.GetStartCraftStatus(element, station.GetCraftableMultiInventory(false));
+            bool started = station.CraftComponent.TryStartCraft(element);
+            station.ClearWorker();
+            output.WriteLine(started ? "craft " + def.id + " x" + element.Count + " started at " + p[0] : "craft " + def.id + " refused: " + status);
+        }
+
+        /// <summary>"press BUILDING" in the building window or the town building window on top.</summary>
+        void Press(string building)
+        {
+            if (LazyUI.Shown.LastOrDefault() is UIBuildingWindow window) window.Press(building);
+            else Top<UITownBuildingWindow>().Press(building);
+        }
+
+        /// <summary>"place [free|taken]": tries the pending build pointer on a free or a taken spot.</summary>
+        void Place(string spot)
+        {
+            WgoBuildPointer pointer = BuildManager.Me.Pointer ?? throw new InvalidOperationException("not in build mode");
+            pointer.SpotFree = spot != "taken";
+            Frames(1);
+            output.WriteLine(pointer.TryDoBuildAction() ? "placed " + pointer.BuildData.Definition.id : "placement refused");
+        }
 
         /// <summary>"add UID OBJECT ZONE": a new storage appears in the world.</summary>
         void Add(string rest)
@@ -152,6 +198,17 @@ namespace Host
                         MultiInventoryWidget cells = panel.GetComponentsInChildren<MultiInventoryWidget>()[0];
                         sb.AppendLine("  " + header.text + ": " + string.Join(", ", cells.Cells.Where(c => c.DisplayingItem != null).Select(c => c.Label.text)));
                     }
+                if (window is UIBuildingWindow building)
+                    foreach (UIBuildingWidgetData w in building.Widgets)
+                        sb.AppendLine("  " + w.BuildData.Definition.id + ": " + Needs(w.Needs, w.MultiInventory, 1) + (w.CanBuild(w.BuildData, w.Needs) ? " - can build" : " - cannot build"));
+                if (window is UITownBuildingWindow town)
+                    foreach (UITownBuildingWidgetData w in town.Widgets) sb.AppendLine("  " + w.Definition.id + ": " + Needs(w.Needs, w.MultiInventory, 1));
+                if (window is UIAlchemyWindow alchemy)
+                    sb.AppendLine("  mix " + alchemy.MixId + " x" + alchemy.CraftCount + ": " + string.Join(", ", alchemy.Rows.Select(r => r.cell.DisplayingItem.id + " " + r.CountText)));
+                if (window is UIMultiInventoryWindow picker)
+                    foreach (InventoryWidgetDataBase inventory in picker.Data.MultiInventoryWidgetData.Inventories)
+                        sb.AppendLine("  " + (inventory.Inventory.Owner == null ? "player" : inventory.Inventory.Owner.id) + ": "
+                            + string.Join(", ", inventory.Inventory.Data.Inventory.Where(i => inventory.Available == null || inventory.Available(i)).Select(i => i.id + " x" + i.Count)));
                 List<string> controls = new List<string>();
                 foreach (Transform child in window.transform)
                     if (child.name != "Container") Describe(child, controls);
@@ -172,12 +229,24 @@ namespace Host
                 string name = LLBase.L(zone.id);
                 sb.AppendLine("zone " + zone.id + (name.Length > 0 ? " (" + name + ")" : "") + (zone.IsActive ? "" : " inactive"));
                 foreach (WgoData wgo in world.gameSceneDataList[i].wgoDataList)
-                    if (wgo.Definition.inventorySize > 0)
-                        sb.AppendLine("  " + wgo.id + (wgo.IsHidden ? " hidden" : "") + (wgo.IsInteractable ? "" : " locked") + ": " + GameUI.Describe(wgo.Inventory.Data));
+                {
+                    CraftElementBase craft = wgo.CraftComponent.CurrentCraftElement;
+                    TownBuildingWgoComponent place = wgo.TownBuildingWgoComponent;
+                    string state = (craft == null ? "" : " crafting " + craft.CraftId + " x" + craft.Count)
+                        + (place == null ? "" : " building " + (place.IsActive ? place.TownBuildingDef.id : "none"));
+                    if (wgo.Definition.inventorySize > 0 || state.Length > 0 || wgo.Definition.interactionType == WGODef.InteractionType.None)
+                        sb.AppendLine("  " + wgo.id + (wgo.IsHidden ? " hidden" : "") + (wgo.IsInteractable ? "" : " locked") + state + ": " + GameUI.Describe(wgo.Inventory.Data));
+                }
             }
+            if (BuildManager.Me.Pointer != null) sb.AppendLine("build mode: " + BuildManager.Me.Pointer.BuildData.Definition.id);
+            if (Game.GameSave.flags.Count > 0) sb.AppendLine("flags: " + string.Join(", ", Game.GameSave.flags));
+            if (MainGame.PlayerController.ControlTaken.Count > 0) sb.AppendLine("control taken: " + string.Join(", ", MainGame.PlayerController.ControlTaken));
             sb.AppendLine("player: " + GameUI.Describe(MainGame.PlayerData.inventory.Data));
             return sb.ToString();
         }
+
+        static string Needs(List<NeedItemData> needs, MultiInventory inventory, int count)
+        { return string.Join(", ", needs.Select(n => n.Id + " " + inventory.GetTotalCount(n.Id) + "/" + n.GetCount(null) * count)); }
 
         static void Describe(Transform t, List<string> into)
         {

@@ -151,7 +151,7 @@ public class UIMultiInventoryWindowData : LazyWidgetDataBase
 public class UIMultiInventoryWindow : LazyWindow<UIMultiInventoryWindowData>, ILazyGUIElement
 {
     MultiInventoryWidget widget;
-    public MultiInventoryWidget Widget { get { return widget; } }
+    public UIMultiInventoryWindowData Data { get { return data; } }
     protected override void Awake() { base.Awake(); widget = GameUI.Rect(transform, "MultiInventoryWidget", 0f, 0f, 440f, 500f).gameObject.AddComponent<MultiInventoryWidget>(); }
     public override void Open(UIMultiInventoryWindowData data) { base.Open(data); widget.Draw(data.MultiInventoryWidgetData); }
     /// <summary>Clicks the first cell that shows the item.</summary>

@@ -43,9 +43,10 @@ public class BuildManager : LazySingleton<BuildManager>
             additionalInventories));
     }
 
-    static MultiInventory Sources(PlayerData player, List<Inventory> additional)
+    /// <summary>The player's inventory and the additional inventories.</summary>
+    internal static MultiInventory Sources(PlayerData player, List<Inventory> additional)
     {
-        MultiInventory result = new MultiInventory(player, true);
+        MultiInventory result = new MultiInventory(player, false);
         if (additional != null) result.inventoryList.AddRange(additional);
         return result;
     }
@@ -199,9 +200,7 @@ public class UIBuildingWindow : LazyWindow<UIBuildingWindowData>, ILazyGUIElemen
         Widgets.Clear();
         foreach (BuildData build in data.BuildsData)
         {
-            MultiInventory inventory = new MultiInventory(data.PlayerData, true);
-            if (data.AdditionalInventories != null) inventory.inventoryList.AddRange(data.AdditionalInventories);
-            Widgets.Add(new UIBuildingWidgetData(build, inventory, data.OnBuildPressed, data.CanBuild, null, null, data.PlayerData.zone));
+            Widgets.Add(new UIBuildingWidgetData(build, BuildManager.Sources(data.PlayerData, data.AdditionalInventories), data.OnBuildPressed, data.CanBuild, null, null, data.PlayerData.zone));
         }
     }
 

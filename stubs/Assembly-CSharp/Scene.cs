@@ -28,14 +28,29 @@ public class Wgo : MonoBehaviour, IBubbleDrawable, IBuildRemovable, IChunkableOb
     public string Id { get { return Data.id; } }
     internal void Bind(WgoData data) { Data = data; }
 
-    /// <summary>What the player's use of the object does: a storage opens in its chest window.</summary>
+    /// <summary>What the player's use of the object does: a storage opens in its chest window, a build desk its
+    /// building window, a town building place its town window (a built place its level-up), a lab its alchemy window
+    /// with the player working it.</summary>
     public void Interact()
     {
-        if (Data.Definition.inventorySize > 0 && Data.Definition.interactionType == WGODef.InteractionType.Chest)
+        switch (Data.Definition.interactionType)
         {
-            UIBaseChestWindow window = ChestWindow(Data);
-            window.Open(new UIBaseChestWindowData(MainGame.PlayerData.inventory, null, Data));
-            return;
+            case WGODef.InteractionType.Chest:
+                if (Data.Definition.inventorySize == 0) break;
+                ChestWindow(Data).Open(new UIBaseChestWindowData(MainGame.PlayerData.inventory, null, Data));
+                return;
+            case WGODef.InteractionType.Builder:
+            case WGODef.InteractionType.FightBuilder:
+                BuildManager.Me.Use(this);
+                return;
+            case WGODef.InteractionType.TownBuildingPlace:
+                if (Data.TownBuildingWgoComponent.HasLevelUp) new GK2.FlowCanvasNodes.Flow_OpenTownBuildingWindow(this, true).Run();
+                else TownBuildingPlaceInteractionHandler.Interact(this);
+                return;
+            case WGODef.InteractionType.Alchemy:
+                Data.Worker = MainGame.PlayerController;
+                LazyUI.GetWindow<UIAlchemyWindow>().Open(new UIAlchemyWindowData(this));
+                return;
         }
         throw new InvalidOperationException(Data.id + " cannot be used.");
     }

@@ -38,6 +38,7 @@ namespace LinkedStorage
                 session.Native,
                 session.Sources.inventoryList,
                 x => x.Data);
+            Plugin.Instance.ReportConstructionSources(additional.Count);
             Lists.Add(additional, session);
             return session;
         }
