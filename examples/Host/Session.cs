@@ -77,7 +77,7 @@ namespace Host
                 case "hide": WgoData hidden = Object(rest); hidden.IsHidden = true; hidden.WorldZoneData.NotifyWgoDataChanged(); Frames(2); break;
                 case "give": case "take": Move(verb == "give", rest); Frames(2); break;
                 case "craft": Craft(rest); Frames(2); break;
-                case "press": Press(rest); Frames(40); break;
+                case "press": Press(rest); Frames(70); break;
                 case "place": Place(rest); Frames(2); break;
                 case "mix": Top<UIAlchemyWindow>().SelectMix(rest); Frames(2); break;
                 case "count": Top<UIAlchemyWindow>().CraftCount = int.Parse(rest, CultureInfo.InvariantCulture); Frames(2); break;

@@ -86,14 +86,14 @@ public class MultiInventory
 {
     public List<Inventory> inventoryList = new List<Inventory>();
     public MultiInventory() { }
-    /// <summary>The player's inventory and, when asked, the storages of the player's current zone.</summary>
+    /// <summary>The player's inventory and, when asked, the usable storages of the player's current zone.</summary>
     public MultiInventory(PlayerData playerData, bool addCurrentPlayerWorldZone)
     {
         inventoryList.Add(playerData.inventory);
         if (!addCurrentPlayerWorldZone || playerData.zone == null) return;
         foreach (GameSceneData scene in MainGame.Instance.GameSave.worldData.gameSceneDataList)
             foreach (WgoData wgo in scene.wgoDataList)
-                if (wgo.WorldZoneData == playerData.zone && wgo.Definition.OpenInMultiInventory && wgo.Definition.inventorySize > 0 && !wgo.IsHidden)
+                if (wgo.WorldZoneData == playerData.zone && wgo.Definition.OpenInMultiInventory && wgo.Definition.inventorySize > 0 && !wgo.IsHidden && wgo.IsInteractable)
                     inventoryList.Add(wgo.Inventory);
     }
 
