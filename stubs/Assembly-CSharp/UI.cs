@@ -293,7 +293,6 @@ public class UIBasicFade : MonoBehaviour, ILazyGUIElement
     }
     /// <summary>Fades back in, then runs the action.</summary>
     public void FadeIn(float time, Action action = null) { FadeOut(time, action ?? delegate { }, FadeFlag.None); }
-    public bool IsFading { get { return pending != null; } }
     void Update()
     {
         if (pending == null || Time.realtimeSinceStartup < doneAt) return;

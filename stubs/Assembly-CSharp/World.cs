@@ -34,8 +34,7 @@ public class Item : ObjectLinkedToDefinition<ItemDef>
     public List<Item> Inventory { get { return inventory; } }
     public int InventorySize { get; set; }
     public bool IsBag { get { return Definition != null && Definition.bagSize > 0; } }
-    /// <summary>Slots in use, cached until the contents change.</summary>
-    public int FilledSlots { get { if (inventoryFillSize < 0) inventoryFillSize = inventory.Count; return inventoryFillSize; } }
+    /// <summary>The contents changed: the cached fill size (the slots in use) is stale.</summary>
     public void Changed() { inventoryFillSize = -1; }
     public static Item Copy(Item item)
     {
@@ -64,20 +63,6 @@ public class Inventory
         else data.Inventory.Add(item);
         data.Changed(); Changed();
         return true;
-    }
-    /// <summary>Takes up to count of an item from the top level; returns what was taken.</summary>
-    public int RemoveItem(string id, int count)
-    {
-        int taken = 0;
-        foreach (Item item in data.Inventory.ToArray())
-        {
-            if (item.id != id || taken == count) continue;
-            int n = Math.Min(item.Count, count - taken);
-            item.Count -= n; taken += n;
-            if (item.Count == 0) data.Inventory.Remove(item);
-        }
-        data.Changed(); Changed();
-        return taken;
     }
     public void Changed() { if (Owner != null && Owner.WorldZoneData != null) Owner.WorldZoneData.NotifyWgoDataChanged(); }
 }

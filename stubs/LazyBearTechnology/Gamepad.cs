@@ -56,7 +56,6 @@ namespace LazyBearTechnology
         GamepadNavigationItem focused;
         public event Action<GamepadNavigationItem> OnFocusedItemChanged;
         public GamepadNavigationItem FocusedItem { get { return focused == null ? null : focused; } }
-        public List<GamepadNavigationItem> Items { get { return items; } }
 
         public void ReinitItems(bool keepFocus = true, List<GamepadNavigationItem> customItems = null, GamepadNavigationItem itemToFocus = null)
         {
