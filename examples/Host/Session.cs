@@ -211,8 +211,10 @@ namespace Host
                             + string.Join(", ", inventory.Inventory.Data.Inventory.Where(i => inventory.Available == null || inventory.Available(i)).Select(i => i.id + " x" + i.Count)));
                 List<string> controls = new List<string>();
                 foreach (Transform child in window.transform)
-                    if (child.name != "Container") Describe(child, controls);
+                    if (child.name != "Container" && child.GetComponent<LazyButtonTipsStr>() == null) Describe(child, controls);
                 if (controls.Count > 0) sb.AppendLine("  " + string.Join("  ", controls));
+                LazyButtonTipsStr tips = window.GetComponentsInChildren<LazyButtonTipsStr>().FirstOrDefault();
+                if (tips != null && tips.Shown.Length > 0) sb.AppendLine("  button tips: " + tips.Shown);
             }
             List<GUI.Control> gui = GUI.Controls.Where(c => c.Kind != "box" && c.Kind != "scrollview").ToList();
             if (gui.Count > 0)
