@@ -474,7 +474,7 @@ namespace LinkedStorage
             types = StorageBrowser.Groups(all);
             locations = StorageBrowser.Locations(all);
             StringBuilder identity = new StringBuilder(currentId);
-            identity.Append('|').Append(groupState.Revision);
+            identity.Append('|').Append(groupState.Revision).Append('|').Append(all.Count);
             foreach (StorageEntry entry in visible)
             {
                 identity.Append('|').Append(entry.Id).Append(':').Append(entry.Location).Append(':')

@@ -116,6 +116,8 @@ namespace LinkedStorage.Tests
             Assert.Contains("6 total", game.Screen());
             game.Do("hide new", "remove bags", "frames 31");
             Assert.Contains("4 total", game.Screen());
+            game.Do("click Location: All  v", "click Village (1)", "add other stone_chest farm", "frames 31");
+            Assert.Contains("5 total", game.Screen());
         }
 
         [Fact]
