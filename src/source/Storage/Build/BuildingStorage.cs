@@ -144,12 +144,12 @@ namespace LinkedStorage
         static void Postfix(WgoBuildPointer __instance, List<NeedItemData> itemNeeds, MultiInventory multiInventory)
         {
             var session = BuildingStorage.Enabling;
+            BuildingStorage.Pointers.Remove(__instance);
             if (session == null || multiInventory == null) return;
             var payment = new BuildingStorage.PointerPayment
             {
                 Session = session, Needs = BuildPostStock.Freeze(itemNeeds), Inventory = multiInventory
             };
-            BuildingStorage.Pointers.Remove(__instance);
             BuildingStorage.Pointers.Add(__instance, payment);
             var t = Traverse.Create(__instance);
             var originalCheck = t.Field("canTakeResources").GetValue<Func<bool>>();
