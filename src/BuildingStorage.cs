@@ -151,15 +151,15 @@ namespace LinkedStorage
                 Session = session, Needs = BuildPostStock.Freeze(itemNeeds), Inventory = multiInventory
             };
             BuildingStorage.Pointers.Add(__instance, payment);
-            var t = Traverse.Create(__instance);
-            var originalCheck = t.Field("canTakeResources").GetValue<Func<bool>>();
-            t.Field("canTakeResources").SetValue((Func<bool>)(() =>
+            var pointer = Traverse.Create(__instance);
+            var originalCheck = pointer.Field("canTakeResources").GetValue<Func<bool>>();
+            pointer.Field("canTakeResources").SetValue((Func<bool>)(() =>
             {
                 session.Refresh(false);
                 multiInventory.inventoryList = session.Sources.inventoryList;
                 return session.Live && BuildPostStock.Plan(multiInventory, payment.Needs) != null && originalCheck();
             }));
-            t.Field("takeResourcesAction").SetValue((Action)(() => { }));
+            pointer.Field("takeResourcesAction").SetValue((Action)(() => { }));
         }
     }
 

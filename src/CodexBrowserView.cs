@@ -260,9 +260,9 @@ namespace LinkedStorage
             viewport.gameObject.AddComponent<RectMask2D>();
             searchInput.textViewport = viewport;
             searchInput.textComponent = Label(viewport, "", 0f, 0f, 192f, 20f);
-            TextMeshProUGUI ignored = Label(viewport, "Click to search containers...", 0f, 0f, 192f, 20f);
-            ignored.color = new Color32(155, 151, 146, 255);
-            searchInput.placeholder = ignored;
+            TextMeshProUGUI placeholder = Label(viewport, "Click to search containers...", 0f, 0f, 192f, 20f);
+            placeholder.color = new Color32(155, 151, 146, 255);
+            searchInput.placeholder = placeholder;
             searchHelp = Label(frame, "Container name, # or location", 15f, 109f, 196f, 12f, 9f);
             searchHelp.color = Gold;
             searchInput.onSelect.AddListener(delegate
@@ -650,7 +650,7 @@ namespace LinkedStorage
             }
             Canvas canvas = root.GetComponentInParent<Canvas>();
             RectTransform canvasRect = canvas == null ? null : canvas.transform as RectTransform;
-            LayoutBox b = native.LastBounds;
+            LayoutBox bounds = native.LastBounds;
             string report = string.Format(CultureInfo.InvariantCulture,
                 "Storage scale: screen={0}x{1}; layoutCanvas={2:0.##}x{3:0.##}; canvasRect={4}; " +
                 "mode={5}; canvasFactor={6:0.###}; preferred={7}%; effective={8:0.##}%; " +
@@ -659,7 +659,7 @@ namespace LinkedStorage
                 canvasRect == null ? "unknown" : canvasRect.rect.size.ToString(),
                 canvas == null ? "unknown" : canvas.renderMode.ToString(),
                 canvas == null ? 0f : canvas.scaleFactor, preferred, effectiveScale * 100f,
-                sidebarVisible, b.Left, b.Bottom, b.Right, b.Top);
+                sidebarVisible, bounds.Left, bounds.Bottom, bounds.Right, bounds.Top);
             if (report != scaleSignature)
             {
                 scaleSignature = report;
@@ -712,14 +712,14 @@ namespace LinkedStorage
             ControllerControl record = new ControllerControl { Key = key, Control = control, Item = item };
             controllerControls.Add(record);
             RectTransform rect = (RectTransform)control.transform;
-            RectTransform frame = Rect(rect, "ControllerFocus", 0f, 0f, rect.rect.width, rect.rect.height);
-            Fill(Rect(frame, "Top", 0f, 0f, rect.rect.width, 2f), Cream).raycastTarget = false;
-            Fill(Rect(frame, "Bottom", 0f, rect.rect.height - 2f, rect.rect.width, 2f), Cream).raycastTarget = false;
-            Fill(Rect(frame, "Left", 0f, 0f, 2f, rect.rect.height), Gold).raycastTarget = false;
-            Fill(Rect(frame, "Right", rect.rect.width - 2f, 0f, 2f, rect.rect.height), Gold).raycastTarget = false;
-            item.focusFrame = frame.gameObject;
+            RectTransform focusFrame = Rect(rect, "ControllerFocus", 0f, 0f, rect.rect.width, rect.rect.height);
+            Fill(Rect(focusFrame, "Top", 0f, 0f, rect.rect.width, 2f), Cream).raycastTarget = false;
+            Fill(Rect(focusFrame, "Bottom", 0f, rect.rect.height - 2f, rect.rect.width, 2f), Cream).raycastTarget = false;
+            Fill(Rect(focusFrame, "Left", 0f, 0f, 2f, rect.rect.height), Gold).raycastTarget = false;
+            Fill(Rect(focusFrame, "Right", rect.rect.width - 2f, 0f, 2f, rect.rect.height), Gold).raycastTarget = false;
+            item.focusFrame = focusFrame.gameObject;
             item.FocusRectTransform = rect;
-            frame.gameObject.SetActive(false);
+            focusFrame.gameObject.SetActive(false);
             item.SetCallbacks(
                 delegate
                 {
@@ -950,7 +950,7 @@ namespace LinkedStorage
             if (own == null)
             {
                 controllerMemory.Sidebar = false;
-                GamepadNavigationItem item = this.gamepad.FocusedItem;
+                GamepadNavigationItem item = gamepad.FocusedItem;
                 if (!NativeUsable(item)) return false;
                 if ((!LazyInput.GetKeyDown(GameKey.Left) && !LazyInput.GetKeyDown(GameKey.DpadLeft))
                     || item.GetCustomDirectionItem(GUIDirection.Left) != null) return false;

@@ -180,13 +180,13 @@ namespace LinkedStorage
             if (!CanPage() || codexView != null) return; if (codexLayout.Value && !sidebarVisible) return;
             if (codexLayout.Value && !codexFailed) return;
             if (labelStyle == null) { labelStyle = new GUIStyle(GUI.skin.label) { alignment = TextAnchor.MiddleCenter, fontSize = 15, wordWrap = true }; buttonStyle = new GUIStyle(GUI.skin.button) { fontSize = 14, wordWrap = true }; tabStyle = new GUIStyle(buttonStyle) { fontSize = 13 }; rowStyle = new GUIStyle(buttonStyle) { alignment = TextAnchor.MiddleLeft, padding = new RectOffset(12, 8, 3, 3) }; textStyle = new GUIStyle(GUI.skin.textField) { fontSize = 14, alignment = TextAnchor.MiddleLeft }; }
-            float s = Mathf.Min(1f, Mathf.Max(.1f, (Screen.width - 24f) / 620f)), width = Screen.width / s, height = Screen.height / s, panelWidth = Mathf.Min(1000f, width - 24f), x = (width - panelWidth) / 2f;
-            int columns = Mathf.Max(2, Mathf.FloorToInt((panelWidth - 34f) / 176f)); float tabHeight = Mathf.CeilToInt(browserGroups.Count / (float)columns) * 36f, h = tabHeight + 134f, y = Mathf.Clamp(barTop.Value / s, 0f, Mathf.Max(0f, height - h));
+            float scale = Mathf.Min(1f, Mathf.Max(.1f, (Screen.width - 24f) / 620f)), width = Screen.width / scale, height = Screen.height / scale, panelWidth = Mathf.Min(1000f, width - 24f), x = (width - panelWidth) / 2f;
+            int columns = Mathf.Max(2, Mathf.FloorToInt((panelWidth - 34f) / 176f)); float tabHeight = Mathf.CeilToInt(browserGroups.Count / (float)columns) * 36f, h = tabHeight + 134f, y = Mathf.Clamp(barTop.Value / scale, 0f, Mathf.Max(0f, height - h));
             float overlayHeight = showChooser ? Mathf.Min(230f, Mathf.Max(70f, height - y - h - 16f)) : showLocations ? Mathf.Min(230f, Mathf.Max(70f, height - y - h - 16f)) : 0f;
-            UpdateBrowserBlocker(new Rect(x * s, y * s, panelWidth * s, (h + overlayHeight) * s));
+            UpdateBrowserBlocker(new Rect(x * scale, y * scale, panelWidth * scale, (h + overlayHeight) * scale));
             Color oldColor = GUI.color, oldBack = GUI.backgroundColor; bool oldEnabled = GUI.enabled; Matrix4x4 oldMatrix = GUI.matrix;
             try {
-                GUI.matrix = Matrix4x4.TRS(Vector3.zero, Quaternion.identity, new Vector3(s, s, 1));
+                GUI.matrix = Matrix4x4.TRS(Vector3.zero, Quaternion.identity, new Vector3(scale, scale, 1));
                 GUI.Box(new Rect(x, y, panelWidth, h + overlayHeight), GUIContent.none);
                 for (int i = 0; i < browserGroups.Count; i++) {
                     string type = browserGroups[i].Name; string label = type + " (" + browserGroups[i].Count + ")";

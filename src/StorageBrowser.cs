@@ -73,10 +73,10 @@ namespace LinkedStorage
                 // Stable deterministic order makes partitioned page counts, focus
                 // selection, and shared-crafting order predictable as IDs change.
                 found.Sort((x, y) => {
-                    var z = string.CompareOrdinal(x.WorldZoneData.id, y.WorldZoneData.id);
-                    if (z != 0) return z;
-                    z = string.CompareOrdinal(x.id, y.id);
-                    return z == 0 ? string.CompareOrdinal(x.UniqueId.ToString(), y.UniqueId.ToString()) : z;
+                    var order = string.CompareOrdinal(x.WorldZoneData.id, y.WorldZoneData.id);
+                    if (order != 0) return order;
+                    order = string.CompareOrdinal(x.id, y.id);
+                    return order == 0 ? string.CompareOrdinal(x.UniqueId.ToString(), y.UniqueId.ToString()) : order;
                 });
 
                 // Aliases share the same Inventory and therefore the same items.
@@ -110,8 +110,8 @@ namespace LinkedStorage
 
         private static void Postfix(ref MultiInventory __result)
         {
-            var p = Plugin.Instance;
-            if (p == null || !p.SharedCrafting.Value || __result == null) return;
+            var plugin = Plugin.Instance;
+            if (plugin == null || !plugin.SharedCrafting.Value || __result == null) return;
             try
             {
                 var shared = new List<Inventory>();
@@ -119,7 +119,7 @@ namespace LinkedStorage
                     shared.Add(wgo.Inventory);
                 __result.inventoryList = LinkRules.Merge(__result.inventoryList, shared, inventory => inventory.Data);
             }
-            catch (Exception ex) { p.Report(ex); }
+            catch (Exception ex) { plugin.Report(ex); }
         }
     }
 
@@ -213,14 +213,14 @@ namespace LinkedStorage
             IEnumerable<T> original, IEnumerable<T> shared, Func<T, object> backingStore)
             where T : class
         {
-            var original0 = new HashSet<object>(ReferenceComparer.Instance);
+            var known = new HashSet<object>(ReferenceComparer.Instance);
             if (baseline != null)
                 foreach (var inventory in baseline)
-                    if (inventory != null && backingStore(inventory) != null) original0.Add(backingStore(inventory));
+                    if (inventory != null && backingStore(inventory) != null) known.Add(backingStore(inventory));
 
             var added = new List<T>();
             foreach (var inventory in Merge(original, shared, backingStore))
-                if (original0.Add(backingStore(inventory))) added.Add(inventory);
+                if (known.Add(backingStore(inventory))) added.Add(inventory);
             return added;
         }
     }
@@ -382,10 +382,10 @@ namespace LinkedStorage
     {
         private static void Prefix(Wgo builder, ref List<Inventory> additionalInventories)
         {
-            var p = Plugin.Instance;
-            if (p == null || !p.SharedCrafting.Value) return;
+            var plugin = Plugin.Instance;
+            if (plugin == null || !plugin.SharedCrafting.Value) return;
             try { BuildingStorage.Prepare(builder, ref additionalInventories); }
-            catch (Exception ex) { p.Report(ex); }
+            catch (Exception ex) { plugin.Report(ex); }
         }
     }
 
@@ -487,17 +487,17 @@ namespace LinkedStorage
             LayoutBox observed = MeasureNativeBounds();
             Rect sidebarRect = sidebar.rect;
             float nativeCenter = (observed.Left + observed.Right) * .5f;
-            float sidebarWidth = (sidebarRect.width + 8f) * .5f - nativeCenter;
-            float nativeWidth = (observed.Width + 8f) * .5f;
+            float nativeOffset = (sidebarRect.width + 8f) * .5f - nativeCenter;
+            float sidebarOffset = (observed.Width + 8f) * .5f;
             float sidebarY = originalPosition.y - 3.5f;
-            var candidate = observed.Move(sidebarWidth, originalPosition.y);
-            candidate = candidate.Union(new LayoutBox(-nativeWidth - sidebarRect.width * .5f,
-                sidebarY - sidebarRect.height * .5f, -nativeWidth + sidebarRect.width * .5f, sidebarY + sidebarRect.height * .5f));
+            var candidate = observed.Move(nativeOffset, originalPosition.y);
+            candidate = candidate.Union(new LayoutBox(-sidebarOffset - sidebarRect.width * .5f,
+                sidebarY - sidebarRect.height * .5f, -sidebarOffset + sidebarRect.width * .5f, sidebarY + sidebarRect.height * .5f));
             var fit = CanvasFit.Calculate(root.rect.width, root.rect.height, candidate, preferredPercent);
             container.localScale = originalScale * fit.Scale;
-            container.anchoredPosition = new Vector2(sidebarWidth * fit.Scale + fit.X, originalPosition.y * fit.Scale + fit.Y);
+            container.anchoredPosition = new Vector2(nativeOffset * fit.Scale + fit.X, originalPosition.y * fit.Scale + fit.Y);
             sidebar.localScale = new Vector3(fit.Scale, fit.Scale, 1f);
-            sidebar.anchoredPosition = new Vector2(-nativeWidth * fit.Scale + fit.X, sidebarY * fit.Scale + fit.Y);
+            sidebar.anchoredPosition = new Vector2(-sidebarOffset * fit.Scale + fit.X, sidebarY * fit.Scale + fit.Y);
             return fit.Scale;
         }
 

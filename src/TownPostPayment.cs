@@ -78,9 +78,9 @@ namespace LinkedStorage
         {
             session.Busy = false;
             var refs = Traverse.Create(closure);
-            var body = refs.Field("fade").GetValue<UIFade>();
+            var fade = refs.Field("fade").GetValue<UIFade>();
             float time = refs.Field("fadeTime").GetValue<float>();
-            body.FadeOut(time, () => MainGame.PlayerController.SetControlTakenType(TakenControlType.ByFlow, true), FadeFlag.None);
+            fade.FadeOut(time, () => MainGame.PlayerController.SetControlTakenType(TakenControlType.ByFlow, true), FadeFlag.None);
             return false;
         }
 
