@@ -15,7 +15,6 @@ namespace LinkedStorage
     {
         public const string Id = "local.gk2.linkedstorage";
         public const string Version = "0.6.1";
-        public const string BuildLabel = "controller-api-test1";
         private ConfigFile Config;
         private ManualLogSource Logger;
         internal static Plugin Instance;
@@ -91,7 +90,7 @@ namespace LinkedStorage
                 codexView.SetFilters(selectedType, selectedLocation, storageSearch, hideEmpty); codexView.Sync(browserEntries, visibleEntries, currentStorageId);
                 codexView.AttachController(controllerFocus);
                 if (browserBlocker != null) browserBlocker.SetActive(false);
-                Logger.LogInfo("Storage sidebar attached to " + ((UIBaseChestWindow)activeWindow).GetType().Name + "; native panels and transfer handlers retained.");
+                Logger.LogInfo("Storage sidebar attached to " + activeWindow.GetType().Name + "; native panels and transfer handlers retained.");
             } catch (Exception error) { RestoreCodexView(); codexFailed = true; Logger.LogWarning("Storage sidebar unavailable; using the existing storage toolbar. " + error); }
         }
         void RestoreCodexView()
@@ -103,7 +102,7 @@ namespace LinkedStorage
             sidebarVisible = value; requestedDirection = 0; requestedStorageId = null; jumpToType = false; searchHasFocus = false;
             if (codexView != null) codexView.SetSidebarVisible(value);
         }    internal bool SuppressStorageKeys(GamepadNavigationController controller) {
-            return codexView != null && codexView.SearchFocused && activeWindow != null && activeWindow.IsShownAndTop && controller == ((Component)activeWindow).GetComponent<GamepadNavigationController>();
+            return codexView != null && codexView.SearchFocused && activeWindow != null && activeWindow.IsShownAndTop && controller == activeWindow.GetComponent<GamepadNavigationController>();
         }
         internal void WindowHidden(UIBaseChestWindow window) {
             if (activeWindow != window) return; RestoreCodexView(); activeWindow = null; currentChest = null; requestedDirection = 0;
@@ -256,7 +255,7 @@ namespace LinkedStorage
             browserBlocker = null; blockerRect = null;
         }
         internal bool HandleControllerInput(GamepadNavigationController controller, bool enabled) {
-            if (!enabled || codexView == null || activeWindow == null || controller != ((Component)activeWindow).GetComponent<GamepadNavigationController>()) return false;
+            if (!enabled || codexView == null || activeWindow == null || controller != activeWindow.GetComponent<GamepadNavigationController>()) return false;
             try { bool interactive = CanPage(); codexView.SetInteractive(interactive); return codexView.HandleControllerInput(interactive); }
             catch (Exception error) { Report(error); return false; }
         }
