@@ -181,8 +181,7 @@ namespace LinkedStorage
             __result = false;
             if (payment.Session.Busy || !payment.Session.Allowed(__instance.BuildData)) return false;
             __instance.UpdateSelectionCellsState();
-            bool shown = Traverse.Create(__instance).Field("shownAsActive").GetValue<bool>();
-            if (!shown) return false;
+            if (!Traverse.Create(__instance).Field("shownAsActive").GetValue<bool>()) return false;
             payment.Payment = payment.Session.Plan(payment.Needs, true);
             if (payment.Payment == null || !payment.Payment.Reserve()) return false;
             payment.WorldChanged = false; payment.Session.Busy = true; __state = payment;

@@ -187,8 +187,7 @@ namespace LinkedStorage
         private Button Button(Transform parent, string text, float x, float y, float w, float h,
             UnityEngine.Events.UnityAction action, bool chosen = false)
         {
-            TextMeshProUGUI ignored;
-            return Button(parent, text, x, y, w, h, action, out ignored, chosen);
+            return Button(parent, text, x, y, w, h, action, out _, chosen);
         }
 
         private void Build()

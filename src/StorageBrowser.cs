@@ -450,7 +450,7 @@ namespace LinkedStorage
             rect.GetWorldCorners(corners);
             Vector3 first = container.InverseTransformPoint(corners[0]);
             LayoutBox box = new LayoutBox(first.x, first.y, first.x, first.y);
-            for (int i = 1; i < 4; i++) { Vector3 p = container.InverseTransformPoint(corners[i]);
+            for (int i = 1; i < corners.Length; i++) { Vector3 p = container.InverseTransformPoint(corners[i]);
                 box = box.Union(new LayoutBox(p.x, p.y, p.x, p.y)); }
             return box;
         }
