@@ -40,8 +40,8 @@ namespace LinkedStorage
                 float directed = horizontal ? dx : dy;
                 if (positive ? directed <= 2f : directed >= -2f) continue;
                 if (horizontal && Math.Abs(dy) > 5f) continue;
-                double linear = horizontal ? Math.Abs(dx) : Math.Abs(dy) * 1000f + Math.Abs(dx);
-                if (linear < bestScore) { bestScore = linear; best = candidate; }
+                double score = horizontal ? Math.Abs(dx) : Math.Abs(dy) * 1000f + Math.Abs(dx);
+                if (score < bestScore) { bestScore = score; best = candidate; }
             }
             if (best != null) return best.Key;
             if (horizontal) return null;
